@@ -343,8 +343,8 @@ namespace Compresita
                         Logger.Logger.WriteString(Application.ExecutablePath + ".log", "Install vpn server IP= " + vpnclient.RemoteIP + " Login=" + vpnclient.Login);
 
                         Properties.Settings.Default.VpnServer = (e as VpnEventArgs).Server;
-                        Properties.Settings.Default.UserName = vpnclient.Login;
-                        Properties.Settings.Default.Password = vpnclient.PassWord;
+                        Properties.Settings.Default.UserName = (e as VpnEventArgs).Login;
+                        Properties.Settings.Default.Password = (e as VpnEventArgs).Password;
                         Properties.Settings.Default.Save();                        
 
                         bool isInit =
