@@ -160,8 +160,8 @@ namespace Compresita
             disconnectItem.Click += new EventHandler(DisconnectView_click);
             menu.Items.Add(disconnectItem);            
 
-            ToolStripSeparator toolip = new ToolStripSeparator();
-            menu.Items.Add(toolip);
+            ToolStripSeparator separator = new ToolStripSeparator();
+            menu.Items.Add(separator);
 
             viewItem = new ToolStripMenuItem();
             viewItem.Text = "Open";
@@ -176,8 +176,8 @@ namespace Compresita
             closeviewItem.Image = Properties.Resources.icon_close;
             menu.Items.Add(closeviewItem);
 
-            toolip = new ToolStripSeparator();
-            menu.Items.Add(toolip);            
+            separator = new ToolStripSeparator();
+            menu.Items.Add(separator);            
 
             exitItem = new ToolStripMenuItem();
             exitItem.Text = "Exit";
