@@ -33,7 +33,7 @@ namespace Compresita
                     return false;
                 }
 
-                return Convert.ToBoolean(Convert.ToByte(vpnclient.Status));
+                return Convert.ToBoolean(vpnclient.Status);
             } 
         }
 
@@ -80,7 +80,7 @@ namespace Compresita
 
             Logger.Logger.WriteString(Application.ExecutablePath + ".log", "Device ID = " + ret);
 
-            return ret.ToString();
+            return ret;
         }
 
         /// <summary>
