@@ -329,7 +329,7 @@ namespace Compresita
         /// <param name="e"></param>
         void webviewform_BeginInstall(object sender, EventArgs e)
         {
-            if (e != null && e is VpnEventArgs)
+            if (e is VpnEventArgs vpnArgs)
             {
                 try
                 {                    
@@ -338,17 +338,17 @@ namespace Compresita
                         DelRouteVpnServer(vpnclient.RemoteIP);
                     }
 
-                    if ((e as VpnEventArgs).Server != null && (e as VpnEventArgs).Login != null && (e as VpnEventArgs).Password != null)
+                    if (vpnArgs.Server != null && vpnArgs.Login != null && vpnArgs.Password != null)
                     {
                         Logger.Logger.WriteString(Application.ExecutablePath + ".log", "Install vpn server IP= " + vpnclient.RemoteIP + " Login=" + vpnclient.Login);
 
-                        Properties.Settings.Default.VpnServer = (e as VpnEventArgs).Server;
-                        Properties.Settings.Default.UserName = (e as VpnEventArgs).Login;
-                        Properties.Settings.Default.Password = (e as VpnEventArgs).Password;
+                        Properties.Settings.Default.VpnServer = vpnArgs.Server;
+                        Properties.Settings.Default.UserName = vpnArgs.Login;
+                        Properties.Settings.Default.Password = vpnArgs.Password;
                         Properties.Settings.Default.Save();                        
 
                         bool isInit =
-                            vpnclient.InitEntry(Application.ProductName, (e as VpnEventArgs).Server, (e as VpnEventArgs).Login, (e as VpnEventArgs).Password,true,true);
+                            vpnclient.InitEntry(Application.ProductName, vpnArgs.Server, vpnArgs.Login, vpnArgs.Password,true,true);
 
                         if (isInit)
                         {
@@ -404,9 +404,9 @@ namespace Compresita
         void webviewform_OnBeginSession(object sender, EventArgs e)
         {
             //Save session
-            if (e is AuthEventArgs)
+            if (e is AuthEventArgs authArgs)
             {
-                Properties.Settings.Default.SessionID = (e as AuthEventArgs).SessionID;
+                Properties.Settings.Default.SessionID = authArgs.SessionID;
                 Properties.Settings.Default.Save();
 
                 if (vpnclient != null && vpnclient.Status == Vpn.VPNStatus.Connected)
