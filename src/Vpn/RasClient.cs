@@ -34,12 +34,9 @@ namespace Compresita.Vpn
             this.entryName = entryName;
             this.server = server;
             Login = login;
-            Password = password;
         }
 
         public string Login { get; private set; }
-
-        public string Password { get; private set; }
 
         /// <summary>
         /// Connected when a bare rasdial lists the entry.
@@ -86,7 +83,6 @@ namespace Compresita.Vpn
             this.entryName = entryName;
             this.server = server;
             Login = login;
-            Password = password;
             if (replace || !File.Exists(phonebook) || !File.ReadAllLines(phonebook).Contains("[" + entryName + "]"))
             {
                 WritePhonebook("[" + entryName + "]", "MEDIA=rastapi", "DEVICE=vpn", "PhoneNumber=" + server, "");
